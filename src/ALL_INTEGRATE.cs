@@ -575,9 +575,6 @@ namespace I2cEepRomTool
 
 			CommandLineMgr cmdLineMgr = new CommandLineMgr();
 			cmdLineMgr.SelectCommandLineParam(args);
-			// An option that was not given keeps 0 and picks up the device value here. Because the
-			// device values are not read until later, they are still 0 at this point.
-			App.CopyCurrentToOption();
 
 			COMPortNameList = SerialPort.GetPortNames();
 
@@ -638,6 +635,9 @@ namespace I2cEepRomTool
 							
 				AppClose(errMes, ErrorCode.Error);
 			}
+
+			// An option that was not given keeps 0 and picks up the device value read above.
+			App.CopyCurrentToOption();
 
 			// ■環境設定／コマンドのない起動時はシステムの現在の設定表示のみ．
 			if (App.options.Count == 0 && App.commands.Count == 0)
