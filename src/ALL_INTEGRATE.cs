@@ -957,7 +957,7 @@ namespace I2cEepRomTool
 				// above 64 KByte or below 1 are rejected.
 				byteVal = (byte)(intVal / 8);
 
-				if (0 >= byteVal || 64 < byteVal)
+				if (0 >= intVal / 8 || 64 < intVal / 8)
 				{
 					return null;
 				}
