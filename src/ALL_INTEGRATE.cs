@@ -906,14 +906,14 @@ namespace I2cEepRomTool
 				return;
 			}
 
-			foreach(string ask in cmdLineArgs)
+			foreach(string arg in cmdLineArgs)
 			{
-				if (string.IsNullOrEmpty(ask))
+				if (string.IsNullOrEmpty(arg))
 				{
 					continue;
 				}
 
-				string str = ask.Trim().ToLower();
+				string str = arg.Trim().ToLower();
 
 				if (string.IsNullOrEmpty(str))
 				{
