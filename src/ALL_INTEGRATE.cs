@@ -237,9 +237,8 @@ namespace I2cEepRomTool
 			}
 
 			this.Command(cmd, bufVals);
-			bool result = this.WriteCommandIsDone(cmd);
 
-			return result;
+			return this.WriteCommandIsDone(cmd);
 		}
 
 		private byte HiByte(int n)
@@ -468,15 +467,9 @@ namespace I2cEepRomTool
 
 		public bool Erace(byte data)
 		{
-			COMCmd cmd = COMCmd.ERASE;
-			int adrs = 0;
-			int length = 0;
-
 			// Erase sends address 0 and length 0, followed by the fill byte as its single payload
 			// byte.
-			bool result = this.SendCommand(cmd, adrs, length, data);
-
-			return result;
+			return this.SendCommand(COMCmd.ERASE, 0, 0, data);
 		}
 	}
 }
