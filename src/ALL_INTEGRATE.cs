@@ -1052,11 +1052,11 @@ namespace I2cEepRomTool
 			{
 				int n = ((datas[idx + 1] << 8) + datas[idx]);
 				int[] actVal = new int[5] {
-					(datas[idx + 2]) ,
-					(datas[idx + 3]) ,
-					(datas[idx + 4]) ,
-					(datas[idx + 5]) ,
-					(datas[idx + 6])
+					datas[idx + 2],
+					datas[idx + 3],
+					datas[idx + 4],
+					datas[idx + 5],
+					datas[idx + 6]
 				};
 
 				// The first copy of a duplicate index is kept. Records whose day byte is 0xFF are
